@@ -224,6 +224,7 @@ internal sealed class ClassicStart : Form
             if (!File.Exists(patch) || EvrotorLauncher.Digest(patch) != expected) { Report(progress, "Descargando el parche de L2 Evrotor…"); if (!allowDownload) throw new InvalidDataException("Falta el parche de prueba."); Download(patch, expected); }
             if (needsClient) InstallClient(cache, patch, client, progress);
             else { Report(progress, "Aplicando la entrada y los ajustes de Evrotor…"); ApplyPatch(cache, patch, client); }
+            EnableCombatNumbers(game);
             // The ready marker is written last, so an interrupted install leaves no marker and the
             // next start prepares again.
             var ready=Path.Combine(cache,"ready-v2"); RejectLink(ready); File.WriteAllText(ready, inFolder ? "folder" : "managed"); PotionIcons.Install(game); return game;
