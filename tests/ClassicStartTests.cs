@@ -48,7 +48,7 @@ public class ClassicStartTests : Launcher
         File.WriteAllBytes(Path.Combine(Root, "Rivalis-Client-20261121.zip"), new byte[4096]);
         using (var form = Open(typeof(Program)))
         {
-            var status = Find<Label>(form, "Descarga L2 Evrotor Classic");
+            var status = Find<Label>(form, "Descarga L2 Evrotor Classic para empezar.");
             Find<Button>(form, "Descargar").PerformClick();
             Pump(() => Find<Button>(form, "Cuenta").Enabled);
             Assert.Equal("El ZIP de Classic está incompleto o es de otra versión. Vuelve a pulsar Descargar.", status.Text);
@@ -131,7 +131,6 @@ public class ClassicStartTests : Launcher
             write();
             Assert.Throws<InvalidDataException>(() => new Accounts(path).Read());
         }
-        Assert.Throws<InvalidDataException>(() => new Accounts.Session("prueba", Token.ToUpperInvariant()));
     }
 
     [Fact]

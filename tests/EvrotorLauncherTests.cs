@@ -59,7 +59,7 @@ public class EvrotorLauncherTests : Launcher
     {
         using (var form = Open(typeof(Program)))
         {
-            Find<Button>(form, "Descargar ZIP").PerformClick();
+            Find<Button>(form, "Descargar ZIP · 10,9 GB").PerformClick();
             Assert.Equal("Abre portal.example para acceder al enlace del cliente.", form.Controls.OfType<Label>().First(label => !(label is LinkLabel)).Text);
         }
     }

@@ -72,7 +72,7 @@ public abstract class Launcher : IDisposable
 
     protected static T Find<T>(Form form, string text) where T : Control
     {
-        return form.Controls.OfType<T>().Single(control => control.Text == text || control.Text.StartsWith(text, StringComparison.Ordinal));
+        return form.Controls.OfType<T>().Single(control => control.Text == text);
     }
 
     protected static void Pump(Func<bool> done)
