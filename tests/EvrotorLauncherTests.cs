@@ -59,8 +59,9 @@ public class EvrotorLauncherTests : Launcher
     {
         using (var form = Open(typeof(Program)))
         {
+            var status = Find<Label>(form, "Elige el ZIP del cliente o una carpeta de Classic compatible.");
             Find<Button>(form, "Descargar ZIP · 10,9 GB").PerformClick();
-            Assert.Equal("Abre portal.example para acceder al enlace del cliente.", form.Controls.OfType<Label>().First(label => !(label is LinkLabel)).Text);
+            Assert.Equal("Abre portal.example para acceder al enlace del cliente.", status.Text);
         }
     }
 
@@ -71,7 +72,7 @@ public class EvrotorLauncherTests : Launcher
         using (var part = File.Create(Path.Combine(Root, "Rivalis-Client-20261121.zip.evrotor-part"))) part.SetLength(5432091832);
         using (var form = Open(typeof(Program)))
         {
-            var status = form.Controls.OfType<Label>().First(label => !(label is LinkLabel));
+            var status = Find<Label>(form, "Elige el ZIP del cliente o una carpeta de Classic compatible.");
             var bar = form.Controls.OfType<ProgressBar>().Single();
             typeof(Program).GetField("preparing", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
             Action<string> report = message => typeof(Program).GetMethod("ReportPreparation", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { message });
