@@ -31,17 +31,16 @@ class Handler(BaseHTTPRequestHandler):
     def do_POST(self):
         data = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
         if self.host() != "game-portal.example": return self.reply(404)
-        action = self.path
-        if action == "/api/cuentas/launcher/remember":
+        if self.path == "/api/cuentas/launcher/remember":
             name = data.get("username")
             if name not in ACCOUNTS or ACCOUNTS[name] != data.get("password"): return self.reply(401)
             token = secrets.token_hex(32)
             TOKENS[token] = name
             return self.reply(200, {"username": name, "deviceToken": token})
-        if action == "/api/cuentas/launcher/forget":
+        if self.path == "/api/cuentas/launcher/forget":
             TOKENS.pop(data.get("deviceToken"), None)
             return self.reply(204)
-        if action == "/api/cuentas/launcher/play":
+        if self.path == "/api/cuentas/launcher/play":
             name = TOKENS.get(data.get("deviceToken"))
             if name is None: return self.reply(401)
             ticket = "~" + "".join(secrets.choice(string.ascii_letters + string.digits + "_-") for _ in range(15))
@@ -52,8 +51,8 @@ class Handler(BaseHTTPRequestHandler):
         path = FILES.get((self.host(), self.path))
         if not path or not os.path.isfile(path): return self.reply(404)
         size = os.path.getsize(path)
-        start = re.fullmatch(r"bytes=(\d+)-", self.headers.get("Range", ""))
-        start = int(start.group(1)) if start else None
+        match = re.fullmatch(r"bytes=(\d+)-", self.headers.get("Range", ""))
+        start = int(match.group(1)) if match else None
         if start is not None and start >= size: return self.reply(416, headers=[("Content-Range", "bytes */%d" % size)])
         self.send_response(200 if start is None else 206)
         if start is not None: self.send_header("Content-Range", "bytes %d-%d/%d" % (start, size - 1, size))
