@@ -31,7 +31,7 @@ internal sealed class ClassicSavedAccount
     /// Passed as entropy to DPAPI. Unprotect needs the same bytes, so changing them makes existing
     /// files unreadable.
     /// </summary>
-    private static readonly byte[] Scope =
+    private static readonly byte[] Entropy =
         Encoding.ASCII.GetBytes("L2 Evrotor Classic device access 1");
     private readonly string path;
 
@@ -56,7 +56,7 @@ internal sealed class ClassicSavedAccount
         // CurrentUser scope means only the same Windows user can decrypt. Any other user gets an
         // exception.
         byte[] plain = ProtectedData.Unprotect(
-            File.ReadAllBytes(path), Scope,
+            File.ReadAllBytes(path), Entropy,
             DataProtectionScope.CurrentUser);
         try
         {
@@ -85,7 +85,7 @@ internal sealed class ClassicSavedAccount
             account.Username + "\n" + account.DeviceToken);
         try
         {
-            byte[] encrypted = ProtectedData.Protect(data, Scope,
+            byte[] encrypted = ProtectedData.Protect(data, Entropy,
                 DataProtectionScope.CurrentUser);
             using (FileStream stream = new FileStream(temporaryPath,
                        FileMode.CreateNew, FileAccess.Write, FileShare.None))

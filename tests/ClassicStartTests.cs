@@ -120,11 +120,11 @@ public class ClassicStartTests : Launcher
     public void SavedAccount_RefusesLinksOversizedFilesAndBadContents()
     {
         var path = Path.Combine(Home, "cuenta.dat");
-        var scope = (byte[])typeof(Accounts).GetField("Scope", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+        var entropy = (byte[])typeof(Accounts).GetField("Entropy", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
         var cases = new Action[] {
             () => File.WriteAllBytes(path, new byte[4097]),
-            () => File.WriteAllBytes(path, ProtectedData.Protect(Encoding.ASCII.GetBytes("prueba\n" + Token + "\n"), scope, DataProtectionScope.CurrentUser)),
-            () => File.WriteAllBytes(path, ProtectedData.Protect(Encoding.ASCII.GetBytes("pr\n" + Token), scope, DataProtectionScope.CurrentUser)),
+            () => File.WriteAllBytes(path, ProtectedData.Protect(Encoding.ASCII.GetBytes("prueba\n" + Token + "\n"), entropy, DataProtectionScope.CurrentUser)),
+            () => File.WriteAllBytes(path, ProtectedData.Protect(Encoding.ASCII.GetBytes("pr\n" + Token), entropy, DataProtectionScope.CurrentUser)),
             () => { File.Delete(path); Link(path); } };
         foreach (var write in cases)
         {
