@@ -213,10 +213,10 @@ internal sealed class ClassicStart : Form
             if (String.Equals(path, game, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Cierra esta copia de Classic antes de actualizarla.");
         }
         var cache = Directory.CreateDirectory(Cache).FullName; RejectLink(cache);
-        var lock_path = Path.Combine(cache, "start.lock"); RejectLink(lock_path);
+        var lockPath = Path.Combine(cache, "start.lock"); RejectLink(lockPath);
         // FileShare.None makes a second Prepare, for example a concurrent --verificar run, fail
         // with an IOException while this one holds the lock.
-        using (new FileStream(lock_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+        using (new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
             var patch = Path.Combine(cache, "parche-v2.zip"); RejectLink(patch);
             string expected; using (var value = typeof(ClassicStart).Assembly.GetManifestResourceStream("EvrotorPatchHash")) using (var reader = new StreamReader(value)) expected = reader.ReadToEnd().Trim();
             // A cached patch is reused only if its digest equals the embedded expected hash.
