@@ -341,9 +341,9 @@ internal sealed class ClassicStart : Form
         var originalFont = Path.Combine(client, "SysTextures/L2Font-eu.utx"); RejectLink(originalFont);
         // The font is replaced only when it does not already match the branded hash, so repeated
         // runs leave a branded font alone.
-        bool updateCardsFont = EvrotorLauncher.Digest(originalFont) != BrandedMenuHash;
+        bool updateMenuFont = EvrotorLauncher.Digest(originalFont) != BrandedMenuHash;
         var paths = new System.Collections.Generic.List<string> { "system/L2.ini" };
-        if (updateCardsFont) paths.Add("SysTextures/L2Font-eu.utx");
+        if (updateMenuFont) paths.Add("SysTextures/L2Font-eu.utx");
         foreach (var effect in Effects) paths.Add("system/" + effect);
         foreach (var image in Splash) paths.Add("SysTextures/" + image);
         foreach (var relative in paths) RejectLink(Path.Combine(client, relative));
@@ -367,8 +367,8 @@ internal sealed class ClassicStart : Form
             }
             // ApplyBranding receives the client's current font in the staging folder only when it
             // is to be updated.
-            if (updateCardsFont) File.Copy(Path.Combine(client,"SysTextures/L2Font-eu.utx"),Path.Combine(prepared,"SysTextures/L2Font-eu.utx"));
-            EvrotorLauncher.ApplyBranding(prepared, login, updateCardsFont);
+            if (updateMenuFont) File.Copy(Path.Combine(client,"SysTextures/L2Font-eu.utx"),Path.Combine(prepared,"SysTextures/L2Font-eu.utx"));
+            EvrotorLauncher.ApplyBranding(prepared, login, updateMenuFont);
             foreach (var relative in paths)
             {
                 var destination = Path.Combine(client, relative);
