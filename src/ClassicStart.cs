@@ -23,7 +23,7 @@ internal sealed class ClassicStart : Form
     static readonly string[] ClientFolders = new[] { "Animations", "L2text", "L2text_classic", "Maps", "music", "Sounds", "StaticMeshes", "system", "SysTextures", "Textures", "Video", "Voice" };
     const string BrandedMenuHash = "F279F3CCF88313FEF9C768D10C2A55B78B46B54C54426B6F3768CB909E1F9C6A";
     static readonly string[] Splash = new[] { "sp_32b_01.bmp", "sp_32b_02.bmp", "sp_32b_03.bmp", "sp_256_01.bmp", "sp_256_02.bmp", "sp_256_03.bmp" };
-    static readonly string[] Effects = new[] { "WeaponEnchantEffectData.dat", "WeaponEnchantEffectData_Classic.dat", "Interface.u", "Interface.xdat", "ItemName_Classic-eu.dat", "L2GameDataName.dat" };
+    static readonly string[] Visuals = new[] { "WeaponEnchantEffectData.dat", "WeaponEnchantEffectData_Classic.dat", "Interface.u", "Interface.xdat", "ItemName_Classic-eu.dat", "L2GameDataName.dat" };
     bool updating;
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
@@ -344,7 +344,7 @@ internal sealed class ClassicStart : Form
         bool updateMenuFont = EvrotorLauncher.Digest(originalFont) != BrandedMenuHash;
         var paths = new System.Collections.Generic.List<string> { "system/L2.ini" };
         if (updateMenuFont) paths.Add("SysTextures/L2Font-eu.utx");
-        foreach (var effect in Effects) paths.Add("system/" + effect);
+        foreach (var visual in Visuals) paths.Add("system/" + visual);
         foreach (var image in Splash) paths.Add("SysTextures/" + image);
         foreach (var relative in paths) RejectLink(Path.Combine(client, relative));
         var build = Directory.CreateDirectory(Path.Combine(cache, Guid.NewGuid().ToString("N"))).FullName;
@@ -361,7 +361,7 @@ internal sealed class ClassicStart : Form
             using (var archiveReader=ZipFile.OpenRead(archive))
             {
             Extract(archiveReader, "L2.ini", Path.Combine(prepared, "system", "L2.ini"));
-            foreach (var effect in Effects) Extract(archiveReader, "Visuales/"+effect, Path.Combine(prepared, "system", effect));
+            foreach (var visual in Visuals) Extract(archiveReader, "Visuales/"+visual, Path.Combine(prepared, "system", visual));
             Extract(archiveReader, "Entrada/Menu.evrotor", Path.Combine(login, "Menu.evrotor"));
             foreach (var image in Splash) Extract(archiveReader, "Entrada/"+image, Path.Combine(login, image));
             }
