@@ -120,22 +120,22 @@ internal sealed class ClassicStart : Form
         };
         Controls.Add(status); Controls.Add(start); AcceptButton = start;
     }
-    static void RefreshAccountLabel(Button button, ClassicSavedAccount accounts)
+    static void RefreshAccountLabel(Button button, ClassicSavedAccount savedAccount)
     {
         try
         {
-            var session = accounts.Read();
+            var session = savedAccount.Read();
             button.Text=session == null ? "Cuenta" : "Cuenta: " + session.Username;
         }
         catch (Exception) { button.Text="Cuenta · volver a guardar"; }
     }
 
-    async Task ChangeAccount(ClassicSavedAccount accounts)
+    async Task ChangeAccount(ClassicSavedAccount savedAccount)
     {
         ClassicSavedAccount.Session current=null;
         // A stored account that cannot be decrypted or parsed counts as no account, so the dialog
         // still opens and can overwrite it.
-        try { current=accounts.Read(); }
+        try { current=savedAccount.Read(); }
         catch (System.Security.Cryptography.CryptographicException) {}
         catch (InvalidDataException) {}
         using (Form dialog=new Form
@@ -153,23 +153,22 @@ internal sealed class ClassicStart : Form
             var result=dialog.ShowDialog(this);
             if (result==DialogResult.OK)
             {
-                var address=name.Text;
+                var username=name.Text;
                 var password=secret.Text;
                 // The password box is emptied before the await. From here on only the local copy
                 // holds the password.
                 secret.Clear();
-                var updated=await Task.Run(delegate { return ClassicLauncherAccess.Remember(address,password); });
+                var updated=await Task.Run(delegate { return ClassicLauncherAccess.Remember(username,password); });
                 // The account is stored only after Remember returns. If Remember throws, the
                 // previous saved account stays as it was.
-                accounts.Save(updated);
+                savedAccount.Save(updated);
             }
             else if (result==DialogResult.Abort && current!=null)
             {
-                var previous=current;
-                // The remote Forget runs first. If it throws, accounts.Forget is skipped and the
-                // saved account remains.
-                await Task.Run(delegate { ClassicLauncherAccess.Forget(previous); });
-                accounts.Forget();
+                // The remote Forget runs first. If it throws, savedAccount.Forget is skipped and
+                // the saved account remains.
+                await Task.Run(delegate { ClassicLauncherAccess.Forget(current); });
+                savedAccount.Forget();
             }
         }
     }
