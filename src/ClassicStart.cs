@@ -366,7 +366,7 @@ internal sealed class ClassicStart : Form
             }
             // ApplyBranding receives the client's current font in the staging folder only when it
             // is to be updated.
-            if (updateMenuFont) File.Copy(Path.Combine(client,"SysTextures/L2Font-eu.utx"),Path.Combine(prepared,"SysTextures/L2Font-eu.utx"));
+            if (updateMenuFont) File.Copy(originalFont,Path.Combine(prepared,"SysTextures/L2Font-eu.utx"));
             EvrotorLauncher.ApplyBranding(prepared, login, updateMenuFont);
             foreach (var relative in paths)
             {
