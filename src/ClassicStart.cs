@@ -259,8 +259,8 @@ internal sealed class ClassicStart : Form
     static void InstallClient(string cache, string patch, string client, IProgress<string> progress)
     {
         string archive = Path.Combine(Root, ClientName);
-        string partial = Path.Combine(cache, "Rivalis-Client-20261121.zip.part");
-        string oldPartial = Path.Combine(Root, "Rivalis-Client-20261121.zip.evrotor-part");
+        string partial = Path.Combine(cache, ClientName + ".part");
+        string oldPartial = Path.Combine(Root, ClientName + ".evrotor-part");
         // A partial download in the older location next to the launcher is resumed only when no
         // partial exists in the cache.
         if (!File.Exists(partial) && File.Exists(oldPartial)) partial = oldPartial;
@@ -307,7 +307,7 @@ internal sealed class ClassicStart : Form
             Directory.Move(build, client);
             // Only the cache partial is deleted. A failed delete is ignored because the install
             // has already completed.
-            if (partialDownload && archive == Path.Combine(cache, "Rivalis-Client-20261121.zip.part"))
+            if (partialDownload && archive == Path.Combine(cache, ClientName + ".part"))
                 try { File.Delete(archive); } catch (IOException) {} catch (UnauthorizedAccessException) {}
         }
         finally { if (Directory.Exists(build)) Directory.Delete(build, true); }
