@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 internal static class ClassicLauncherAccess
 {
     private const string Origin = "https://game-portal.example";
-    private const string DeviceInterface =
+    private const string DeviceInterfaceHash =
         "1D40661D70EE07FBCFB43AAB93712364887800E1A479BEB1B507664E9E8861B3";
 
     internal static ClassicSavedAccount.Session Remember(string username,
@@ -34,10 +34,10 @@ internal static class ClassicLauncherAccess
                                              ClassicSavedAccount.Session account)
     {
         string gameFolder = Path.GetDirectoryName(game);
-        // Interface.u must hash to DeviceInterface before the "play" request, so no ticket is
+        // Interface.u must hash to DeviceInterfaceHash before the "play" request, so no ticket is
         // fetched for a folder whose file differs.
         if (EvrotorLauncher.Digest(Path.Combine(gameFolder, "Interface.u")) !=
-            DeviceInterface)
+            DeviceInterfaceHash)
         {
             throw new InvalidDataException("Esta instalación de Classic " +
                 "necesita la actualización de acceso guardado.");
