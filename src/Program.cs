@@ -3,11 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using System.Web;
 using System.Windows.Forms;
 
 sealed class EvrotorLauncher : Form
