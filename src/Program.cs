@@ -53,8 +53,7 @@ sealed class EvrotorLauncher : Form
         BackColor = Color.FromArgb(21, 25, 23);
         ForeColor = Color.FromArgb(237, 236, 222);
 
-        var banner = new Banner { Dock = DockStyle.Top, Height = 256 };
-        Controls.Add(banner);
+        Controls.Add(new Banner { Dock = DockStyle.Top, Height = 256 });
 
         var installed = File.Exists(GamePath);
         status = new Label
