@@ -190,11 +190,11 @@ internal sealed class ClassicStart : Form
     }
     static bool Compatible(string client)
     {
-        var game = GamePath(client); var folder = Path.GetDirectoryName(game); var texture = Path.Combine(client, "SysTextures"); var engine = Path.Combine(folder, "Engine.dll");
-        RejectLink(folder); RejectLink(texture); RejectLink(game); RejectLink(engine);
+        var game = GamePath(client); var folder = Path.GetDirectoryName(game); var textures = Path.Combine(client, "SysTextures"); var engine = Path.Combine(folder, "Engine.dll");
+        RejectLink(folder); RejectLink(textures); RejectLink(game); RejectLink(engine);
         // A client qualifies only when l2.exe, Engine.dll and L2Font-eu.utx all exist and both
         // executables match their hashes.
-        return File.Exists(game) && File.Exists(engine) && File.Exists(Path.Combine(texture, "L2Font-eu.utx")) && EvrotorLauncher.Digest(game) == GameHash && EvrotorLauncher.Digest(engine) == EngineHash;
+        return File.Exists(game) && File.Exists(engine) && File.Exists(Path.Combine(textures, "L2Font-eu.utx")) && EvrotorLauncher.Digest(game) == GameHash && EvrotorLauncher.Digest(engine) == EngineHash;
     }
     static string Prepare(IProgress<string> progress, bool allowDownload)
     {
@@ -217,7 +217,7 @@ internal sealed class ClassicStart : Form
         // with an IOException while this one holds the lock.
         using (new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
             var patch = Path.Combine(cache, "parche-v2.zip"); RejectLink(patch);
-            string expected; using (var value = typeof(ClassicStart).Assembly.GetManifestResourceStream("EvrotorPatchHash")) using (var reader = new StreamReader(value)) expected = reader.ReadToEnd().Trim();
+            string expected; using (var resource = typeof(ClassicStart).Assembly.GetManifestResourceStream("EvrotorPatchHash")) using (var reader = new StreamReader(resource)) expected = reader.ReadToEnd().Trim();
             // A cached patch is reused only if its digest equals the embedded expected hash.
             // Otherwise it is downloaded again.
             if (!File.Exists(patch) || EvrotorLauncher.Digest(patch) != expected) { Report(progress, "Descargando el parche de L2 Evrotor…"); if (!allowDownload) throw new InvalidDataException("Falta el parche de prueba."); Download(patch, expected); }
